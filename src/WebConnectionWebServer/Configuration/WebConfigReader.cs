@@ -79,10 +79,10 @@ namespace WebConnectionWebServer.Configuration
                 LiveReloadExtensions = GetConfigString("LiveReloadExtensions")
 			};
             // Only the exact, case-sensitive value "File" selects file messaging. Any other value,
-            // or a missing key, falls back to TcpIp.
+            // or a missing key, falls back to Com.
             config.MessagingMechanism = GetConfigString("MessagingMechanism") == "File"
                 ? MessagingMechanisms.File
-                : MessagingMechanisms.TcpIp;
+                : MessagingMechanisms.Com;
 
             var extensions = GetHandlers();
             // An empty result means no matching handlers, so the application's built-in extension
