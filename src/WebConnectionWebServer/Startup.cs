@@ -26,6 +26,7 @@ namespace WebConnectionWebServer
             WebRoot = env.WebRootPath;
             string settingsFile = Path.Combine(WebRoot, "WebConnectionWebServerSettings.xml");
 
+            // Set first: WebConfigReader falls back to its HandledExtensions and DefaultFiles.
             App.Configuration = new WebConnectionWebServerSettings();
             if (File.Exists(settingsFile))
             {
