@@ -203,11 +203,13 @@ namespace Westwind.WebConnection
                 Handler.ResponseEnded = true;
 
                 // The COM call can't be cancelled from here, so the EXE process is killed, which
-                // makes the blocked call fail and the worker signal completion.
+                // makes the blocked call fail and the worker signal completion. A DLL server can't
+                // be killed: it is only marked to unload, so it isn't waited for.
                 ForcedUnloadServer();
 
                 // wait till the thread dies
-                callCompletionHandle.WaitOne();
+                if (!IsDllServer)
+                    callCompletionHandle.WaitOne();
                 if (App.Configuration.LogDetail)
                     Handler.LogMessage("Server unloaded and wait handle completed");
 
@@ -310,7 +312,7 @@ namespace Westwind.WebConnection
             {
                 if (App.Configuration.LogDetail)
                 {
-                    StopWatch.Start();
+                    StopWatch.Restart();
                     Handler.LogMessage("Com Server ProcessHit Start");
                 }
 
@@ -564,6 +566,8 @@ namespace Westwind.WebConnection
                         "The Com Server took too long to process and was unloaded.","Timeout",500);
                 }
 
+                // Marks the server inactive; its thread ends once the blocked call returns.
+                CancelThread = true;
                 return;
             }
 

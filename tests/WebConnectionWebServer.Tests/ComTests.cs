@@ -69,6 +69,22 @@ namespace WebConnectionWebServer.Tests
         }
 
         [Fact]
+        public void DllServerTimeoutEndsRequestAndTakesServerOutOfPool()
+        {
+            var (manager, handler) = CreatePool(ComServerLoadingModes.LoadBased, timeout: 1);
+            var server = manager.GetServer(handler);
+            server.IsDllServer = true;
+
+            // No worker thread answers, as when a DLL server's call never returns.
+            var execute = Task.Run(server.Execute);
+
+            Assert.True(execute.Wait(10000));
+            Assert.False(execute.Result);
+            Assert.Equal(500, handler.Context.Response.StatusCode);
+            Assert.False(server.Active);
+        }
+
+        [Fact]
         public async Task ComMechanismSendsRequestsToComServerPool()
         {
             using var site = new TestSite()
