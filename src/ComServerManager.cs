@@ -84,7 +84,8 @@ namespace Westwind.WebConnection
 
             if (loadError)
             {
-                Servers.Clear();
+                lock (serverLoadLock)
+                    Servers.Clear();
                 // Throws instead of returning false; ErrorMessage holds the message from whichever
                 // server failed last.
                 throw new ApplicationException(ErrorMessage);
@@ -159,8 +160,10 @@ namespace Westwind.WebConnection
             for (int x = startingServerNo; x < ServerCount; x++)
             {
                 // The indexer throws KeyNotFoundException for a missing key, so the null branch
-                // runs only for a key mapped to null.
-                var server = Servers[x];
+                // runs only for a key mapped to null. Read under the lock that guards the writes.
+                ComServerInstance server;
+                lock (serverLoadLock)
+                    server = Servers[x];
                 if (server == null)
                 {
                     // man, this has to be rare, cause this would mean the server counter is out of sync
@@ -257,7 +260,8 @@ namespace Westwind.WebConnection
                 }
             }
 
-            Servers.Clear();
+            lock (serverLoadLock)
+                Servers.Clear();
 
             return true;
         }

@@ -93,10 +93,10 @@ namespace Westwind.WebConnection
                     await Handler.ErrorResponse("Com Server Load Error","Unable to create Singe instance Com object (" + App.Configuration.ComServerProgId + ": " + ex.Message,
                         "Exception", 500, false);
                     Error = true;
+                    return;
                 };
 
-                // This covers both CreateInstance returning null and the inner catch having left
-                // ComInstance unset.
+                // This covers CreateInstance returning null; the inner catch has already answered.
                 if (ComInstance == null)
                 {
                     Handler.LogMessage("Unable to create COM instance for: " +  App.Configuration.ComServerProgId );
