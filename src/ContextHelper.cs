@@ -112,10 +112,9 @@ namespace Westwind.WebConnection
             // if you have a base path specified then compute it if we're not on IIS
             if (!string.IsNullOrEmpty(App.Configuration.WebServerBasePathOverride))
             {
-                // Path.Combine returns the second part alone when it is rooted, so a request path
-                // starting with "/" can drop the override base; the Replace only collapses doubled
-                // slashes.
-                var parsedPath = Path.Combine(App.Configuration.WebServerBasePathOverride, Request.Path.Value).Replace("//", "/");
+                // Path.Combine returns the second part alone when it is rooted, so the request
+                // path's leading "/" is trimmed; the Replace only collapses doubled slashes.
+                var parsedPath = Path.Combine(App.Configuration.WebServerBasePathOverride, Request.Path.Value.TrimStart('/')).Replace("//", "/");
                 WriteServerVariable("PHYSICAL_PATH", parsedPath);
             }
             else
@@ -175,11 +174,11 @@ namespace Westwind.WebConnection
             WriteServerVariable("AUTH_USER", Context.User.Identity?.Name);
             WriteServerVariable("LOGON_USER", Context.User.Identity?.Name);
             WriteServerVariable("REMOTE_USER", Context.User.Identity?.Name);
-            // RemoteIpAddress can be null (for example on some in-process transports), and
-            // ToString() on it would then throw.
-            WriteServerVariable("REMOTE_ADDR", Context.Connection.RemoteIpAddress.ToString());
+            // RemoteIpAddress can be null (for example on some in-process transports); the
+            // variable is then left out.
+            WriteServerVariable("REMOTE_ADDR", Context.Connection.RemoteIpAddress?.ToString());
             WriteServerVariable("REMOTE_PORT", Context.Connection.RemotePort.ToString());
-            WriteServerVariable("LOCAL_ADDR", Context.Connection.LocalIpAddress.ToString());
+            WriteServerVariable("LOCAL_ADDR", Context.Connection.LocalIpAddress?.ToString());
             WriteServerVariable("HTTPS", Context.Request.IsHttps ? "on" : "off");  // On/Off
             WriteServerVariable("SERVER_NAME", Request.Host.Value);
             // Host.Port is null when the Host header carries no port, giving an empty SERVER_PORT.
