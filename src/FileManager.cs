@@ -41,7 +41,8 @@ namespace Westwind.WebConnection
                 for (int x = 0; x < serverCount; x++)
                 {
                     // Only the last started process is kept, so the null check below covers that
-                    // one only.
+                    // one only; the others are disposed.
+                    proc?.Dispose();
                     proc = StartServer(App.Configuration.ExeFileAdjusted);
                 }
             }
@@ -58,6 +59,7 @@ namespace Westwind.WebConnection
                 return false;
             }
 
+            proc.Dispose();
             return true;
         }
 
@@ -74,10 +76,19 @@ namespace Westwind.WebConnection
                 foreach (var proc in procs)
                 {
                     // Name and full path are both compared, so an EXE with the same name in
-                    // another folder is left alone; reading MainModule can throw for processes
-                    // without access.
-                    if (proc.MainModule.FileName.ToLower() == fileName)
-                        proc.Kill();
+                    // another folder is left alone; a process whose module can't be read
+                    // (no access, or already exited) isn't ours and is skipped.
+                    using (proc)
+                    {
+                        try
+                        {
+                            if (proc.MainModule.FileName.ToLower() == fileName)
+                                proc.Kill();
+                        }
+                        catch
+                        {
+                        }
+                    }
                 }
             }
             catch
@@ -133,8 +144,19 @@ namespace Westwind.WebConnection
                 
                 foreach (var proc in procs)
                 {
-                    if (proc.MainModule.FileName.ToLower() == fileName)
-                        count++;
+                    // A process whose module can't be read (no access, or already exited) isn't
+                    // ours and isn't counted.
+                    using (proc)
+                    {
+                        try
+                        {
+                            if (proc.MainModule.FileName.ToLower() == fileName)
+                                count++;
+                        }
+                        catch
+                        {
+                        }
+                    }
                 }
                 
                 // Only the shortfall is started; extra processes are never stopped here.
@@ -144,7 +166,7 @@ namespace Westwind.WebConnection
                 {
                     for (int x = 0; x < servers; x++)
                     {
-                        StartServer(App.Configuration.ExeFileAdjusted);
+                        StartServer(App.Configuration.ExeFileAdjusted)?.Dispose();
 
                         loadedServers++;
                     }

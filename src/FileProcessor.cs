@@ -22,6 +22,11 @@ namespace Westwind.WebConnection
         // deletes old files every 20 timed out requests
         public static int hitDeleteCounter = 20;
 
+        /// <summary>
+        /// Set once a timed out request has been retried, so it is retried only once.
+        /// </summary>
+        private bool retried;
+
 
         public FileProcessor(WebConnectionHandler handler) : base(handler)
         {
@@ -187,8 +192,8 @@ namespace Westwind.WebConnection
             }
 
             // On timeout with AutoStartServers, if CheckServers returns more than zero, the whole
-            // request runs again from the top. It rewrites the same .tmp name and gets a fresh
-            // deadline.
+            // request runs again from the top, once. It rewrites the same .tmp name and gets a
+            // fresh deadline.
             if (!completed)
             {
                 // try to restart the servers if autostart is enabled
@@ -197,9 +202,10 @@ namespace Westwind.WebConnection
                     FileManager lotWCFM = new FileManager(Handler);
                         
                     // run through restart and retry from top.                        
-                    if (lotWCFM.CheckServers(App.Configuration.ServerCount) > 0)
+                    if (lotWCFM.CheckServers(App.Configuration.ServerCount) > 0 && !retried)
                     {   
                         // retrun to top and try again
+                        retried = true;
                         var res = await ProcessRequest();
                         return res;
                     }

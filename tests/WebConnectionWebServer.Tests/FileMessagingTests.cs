@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Westwind.WebConnection;
 using Xunit;
@@ -16,7 +17,8 @@ namespace WebConnectionWebServer.Tests
         private static TestSite StartSite(int timeout = 10)
         {
             return new TestSite()
-                .WriteSettings(new WebConnectionWebServerSettings { TempPath = "~/temp", TempFilePrefix = "wc", Timeout = timeout, MessageDisplayFooter = "test footer" })
+                .WriteSettings(new WebConnectionWebServerSettings { TempPath = "~/temp", TempFilePrefix = "wc", Timeout = timeout,
+                    MessageDisplayFooter = "test footer", WebServerBasePathOverride = "/srv/site" })
                 .Start();
         }
 
@@ -60,6 +62,7 @@ namespace WebConnectionWebServer.Tests
             Assert.Contains("REQUEST_METHOD=GET&", message);
             Assert.Contains("QUERY_STRING=name%3Dann&", message);
             Assert.Contains("SCRIPT_NAME=%2Fhello.wc&", message);
+            Assert.Contains("PHYSICAL_PATH=%2Fsrv%2Fsite%2Fhello.wc&", message);
             Assert.Equal(404, response.StatusCode);
             Assert.Equal("stand-in", response.Headers["X-Back-End"]);
             Assert.Equal(new[] { "a=1", "b=2" }, response.Headers["Set-Cookie"].ToArray());
@@ -122,6 +125,46 @@ namespace WebConnectionWebServer.Tests
             finally
             {
                 Servers().ForEach(p => p.Kill(true));
+            }
+        }
+
+        [Fact]
+        public async Task ServerThatExitsWithoutAnsweringIsRetriedOnceThenTimesOut()
+        {
+            using var site = new TestSite().WriteSettings(new WebConnectionWebServerSettings
+            {
+                AutoStartServers = true,
+                ExeFile = "/bin/true",
+                Timeout = 1
+            }).Start();
+
+            var (response, body) = await site.Send("GET", "/hello.wc").WaitAsync(TimeSpan.FromSeconds(20));
+
+            Assert.Equal(500, response.StatusCode);
+            Assert.Contains("<title>Request Timeout</title>", body);
+        }
+
+        [Fact]
+        public void CheckServersSkipsSameNamedProcessWhoseModuleCannotBeRead()
+        {
+            string folder = Directory.CreateTempSubdirectory("backend-check").FullName;
+            string exeFile = Path.Combine(folder, "zzserver");
+            File.Copy("/bin/true", exeFile);
+            App.Configuration = new WebConnectionWebServerSettings { AutoStartServers = true, ExeFile = exeFile };
+
+            // A same-named child that is never reaped stays a zombie, whose module can't be read.
+            using var parent = Process.Start("/bin/sh", new[] { "-c", exeFile + " & exec sleep 30" });
+            try
+            {
+                Thread.Sleep(1000);
+                Assert.NotEmpty(Process.GetProcessesByName("zzserver"));
+
+                Assert.Equal(2, new FileManager(null).CheckServers(2));
+            }
+            finally
+            {
+                parent.Kill();
+                Directory.Delete(folder, true);
             }
         }
     }
