@@ -135,7 +135,7 @@ namespace Westwind.WebConnection
 
                 object oLoValue = wwUtils.StringToTypedValue(lcValue, PropertyType);
                 if (oLoValue == null)
-                    return;
+                    continue;
 
                 // *** Assign the value to the property
                 try
@@ -232,7 +232,7 @@ namespace Westwind.WebConnection
             // before the body starts.
             Response.Headers.Add("Expires", "0");
             Response.Headers.Add("Pragma", "no-cache");  // ** For SSL hits
-            Response.Headers.Add("Cache-Control", "no-cache, mustrevalidate");  // for 1.1 browsers
+            Response.Headers.Add("Cache-Control", "no-cache, must-revalidate");  // for 1.1 browsers
         }
 
         /// <summary>
@@ -264,9 +264,8 @@ namespace Westwind.WebConnection
 
 			if (!string.IsNullOrEmpty( AcceptEncoding ) )
 			{
-				// This is a plain substring test, so "deflate" alone also returns true and
-				// q-values are not considered.
-				if ( AcceptEncoding.Contains("gzip") || AcceptEncoding.Contains("deflate")) 
+				// This is a plain substring test, so q-values are not considered.
+				if ( AcceptEncoding.Contains("gzip") ) 
 					return true;
 			}
 			return false;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Threading.Tasks;
+using WebConnectionWebServer.Configuration;
 using Westwind.WebConnection;
 using Xunit;
 
@@ -78,6 +79,11 @@ namespace WebConnectionWebServer.Tests
 
             Assert.Equal(new WebConnectionWebServerSettings().HandledExtensions, App.Configuration.HandledExtensions);
             Assert.False(File.Exists(Path.Combine(site.WebRoot, "WebConnectionWebServerSettings.xml")));
+
+            // A reader for a web.config that doesn't exist gives the defaults too.
+            var config = new WebConfigReader(Path.Combine(site.WebRoot, "missing.config")).GetAppConfigurationFromWebConfig();
+            Assert.Equal(App.Configuration.HandledExtensions, config.HandledExtensions);
+            Assert.Equal(App.Configuration.DefaultFiles, config.DefaultFiles);
         }
     }
 }

@@ -156,7 +156,8 @@ namespace WebConnectionWebServer.Configuration
 
         public string GetHandlers()
         {
-            var root = Document.Root.XPathSelectElements("./system.webServer/handlers");
+            // Document is null when no web.config was loaded; null then means the defaults apply.
+            var root = Document?.Root.XPathSelectElements("./system.webServer/handlers");
             var nodes = root?.Descendants();
 
             if (nodes == null)
@@ -186,7 +187,7 @@ namespace WebConnectionWebServer.Configuration
 
         public string GetDefaultDocuments()
         {
-            var root = Document.Root.XPathSelectElements("./system.webServer/defaultDocument");
+            var root = Document?.Root.XPathSelectElements("./system.webServer/defaultDocument");
             var nodes = root?.Descendants();
 
             if (nodes == null)
