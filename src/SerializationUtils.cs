@@ -125,13 +125,13 @@ namespace Westwind.WebConnection
             {
                 XmlReader reader = null;
                 XmlSerializer serializer = null;
-                FileStream lcFile = null;
+                FileStream fileStream = null;
 
                 try
                 {
                     serializer = new XmlSerializer(objectType);
-                    lcFile = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-                    reader = new XmlTextReader(lcFile) { XmlResolver = null };
+                    fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
+                    reader = new XmlTextReader(fileStream) { XmlResolver = null };
 
                     // ** returns an object not the graph
                     loResult = serializer.Deserialize(reader);
@@ -145,8 +145,8 @@ namespace Westwind.WebConnection
                 }
                 finally
                 {
-                    if (lcFile != null)
-                        lcFile.Close();
+                    if (fileStream != null)
+                        fileStream.Close();
                     if (reader != null)
                         reader.Close();
                 }
