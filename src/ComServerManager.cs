@@ -150,10 +150,6 @@ namespace Westwind.WebConnection
                     startingServerNo = 0;
             }
 
-            // *** Max load time for timeout purposes
-            const int loadOutWait = 50;
-            var maxWaitingTime = (ServerCount) * loadOutWait; // in 100ms chunks
-
             int startTickCount = Environment.TickCount;
             int loopCount = 0;
 
@@ -201,8 +197,7 @@ namespace Westwind.WebConnection
                 }
 
                 // if try the last server - force restart of loop
-                bool check = Environment.TickCount - startTickCount > Timeout * 1000;
-                if (check)
+                if (Environment.TickCount - startTickCount > Timeout * 1000)
                 {
                     break;
                 }

@@ -153,8 +153,7 @@ namespace Westwind.WebConnection
                 // Assumes GetPhysicalApplicationPath ends in a path separator, since the file name
                 // is appended by plain concatenation.
                 WriteServerVariable("WCCONFIG", RequestContext.GetPhysicalApplicationPath() + "WebConnectionWebServerSettings.xml");
-                string appPath = RequestContext.GetPhysicalApplicationPath();
-                WriteServerVariable("APPL_PHYSICAL_PATH", appPath);
+                WriteServerVariable("APPL_PHYSICAL_PATH", RequestContext.GetPhysicalApplicationPath());
             }
 
             WriteServerVariable("ADMIN_PAGE", WebUtils.ResolveUrl(RequestContext,App.Configuration.AdminPage));

@@ -199,15 +199,14 @@ namespace Westwind.WebConnection
                 // try to restart the servers if autostart is enabled
                 if (App.Configuration.AutoStartServers)
                 {
-                    FileManager lotWCFM = new FileManager(Handler);
+                    FileManager fileManager = new FileManager(Handler);
                         
                     // run through restart and retry from top.                        
-                    if (lotWCFM.CheckServers(App.Configuration.ServerCount) > 0 && !retried)
+                    if (fileManager.CheckServers(App.Configuration.ServerCount) > 0 && !retried)
                     {   
                         // retrun to top and try again
                         retried = true;
-                        var res = await ProcessRequest();
-                        return res;
+                        return await ProcessRequest();
                     }
                 }
                 

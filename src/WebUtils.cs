@@ -32,9 +32,7 @@ namespace Westwind.WebConnection
             {
                 // Slashes after "~" are trimmed, so VirtualDirectory supplies the separator. For
                 // example, "/app/" with "~/page.wc" gives "/app/page.wc".
-                string newUrl = App.Configuration.VirtualDirectory + originalUrl.Substring(1).TrimStart('/');
-
-                return newUrl;
+                return App.Configuration.VirtualDirectory + originalUrl.Substring(1).TrimStart('/');
             }
             else
                 return originalUrl;
@@ -260,7 +258,7 @@ namespace Westwind.WebConnection
 		/// <returns></returns>
 		public static bool IsGZipSupported(HttpContext context)
 		{
-            string AcceptEncoding = (string) context.Request.Headers["Accept-Encoding"];
+            string AcceptEncoding = context.Request.Headers["Accept-Encoding"];
 
 			if (!string.IsNullOrEmpty( AcceptEncoding ) )
 			{

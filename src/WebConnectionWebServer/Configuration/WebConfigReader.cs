@@ -16,7 +16,7 @@ namespace WebConnectionWebServer.Configuration
 
         public WebConfigReader(string filename = null)
         {
-            if (string.IsNullOrEmpty((filename)))
+            if (string.IsNullOrEmpty(filename))
                 filename = Path.Combine(Startup.WebRoot, "web.config");
 
             // A file that does not exist loads nothing and throws nothing. Only an existing file
@@ -127,9 +127,7 @@ namespace WebConnectionWebServer.Configuration
             if (el == null)
                 return null;
 
-            var val = el.Attributes("value").FirstOrDefault().Value;
-
-            return val;
+            return el.Attributes("value").FirstOrDefault().Value;
         }
 
         public int GetConfigInt(string key)
