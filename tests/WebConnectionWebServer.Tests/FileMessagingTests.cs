@@ -150,6 +150,8 @@ namespace WebConnectionWebServer.Tests
             string folder = Directory.CreateTempSubdirectory("backend-check").FullName;
             string exeFile = Path.Combine(folder, "zzserver");
             File.Copy("/bin/true", exeFile);
+            // Set as the start sets it, since ExeFileAdjusted resolves against the web root.
+            Startup.WebRoot = folder;
             App.Configuration = new WebConnectionWebServerSettings { AutoStartServers = true, ExeFile = exeFile };
 
             // A same-named child that is never reaped stays a zombie, whose module can't be read.
